@@ -30,8 +30,8 @@ namespace Valtara.Bralalor.Common
 			var tokenEndpointUrl = await urlProvider.GetUrlAsync(StsCoreServiceIdentifier).ConfigureAwait(false);
 			// Uri(base, relative) replaces the last path segment of a base without a trailing
 			// slash, so the endpoint depends on how the base URL ends.
-			var client = new TokenClient(new Uri(tokenEndpointUrl, "identity/connect/token").ToString(), this.clientId, this.clientSecret);
-			var response = await client.RequestClientCredentialsAsync(scope).ConfigureAwait(false);
+			var client = new TokenClient(new System.Net.Http.HttpClient(), new TokenClientOptions { Address = new Uri(tokenEndpointUrl, "identity/connect/token").ToString(), ClientId = this.clientId, ClientSecret = this.clientSecret });
+			var response = await client.RequestClientCredentialsTokenAsync(scope).ConfigureAwait(false);
 
 			if (response.IsError)
 			{
