@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -7,6 +9,8 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Valtara.Bralalor.Common;
+using Valtara.Dranera.ScanFinder.Engine;
+using Valtara.Dranera.ScanFinder.Engine.FileSystem;
 
 namespace Valtara.Tests
 {
@@ -59,7 +63,7 @@ namespace Valtara.Tests
 
 		public static Uri Address => address.Value;
 
-		public static string UploadFolder { get; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "uploads-" + Guid.NewGuid().ToString("N"));
+		public static string UploadFolder { get; } = Path.Combine(Path.GetTempPath(), "uploads-" + Guid.NewGuid().ToString("N"));
 
 		public static int FreePort()
 		{
@@ -93,5 +97,22 @@ namespace Valtara.Tests
 
 			throw new TimeoutException("The stand-in servers did not start");
 		}
+	}
+
+	/// <summary>
+	/// Drives named by their labels, made anew on every call, and no files.
+	/// </summary>
+	public class TestFileSystem : IFileSystem
+	{
+		public string[] Labels { get; set; } = { "DISC" };
+
+		public LogicalDriveCollection GetLogicalDrives()
+		{
+			return new LogicalDriveCollection { Drives = this.Labels.Select(x => new LogicalDrive { Label = x, DiskType = DriveType.CDRom, Path = "/media/" + x }).ToArray() };
+		}
+
+		public IEnumerable<string> GetAllFiles(string path, bool recursive) => Enumerable.Empty<string>();
+
+		public bool Exists(string path) => false;
 	}
 }
