@@ -23,7 +23,7 @@ namespace Valtara.Dranera.ScanFinder.Core
 
             var host = new WebHostBuilder()
                 .UseConfiguration(config)
-                .UseKestrel(x => x.UseHttps(pfxFile, "<certificate-password>"))
+                .UseKestrel(x => x.ConfigureHttpsDefaults(https => https.ServerCertificate = System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadPkcs12FromFile(pfxFile, "<certificate-password>")))
                 .UseContentRoot(pathToContentRoot)
                 .UseStartup<Startup>()
                 .UseUrls("https://127.0.0.1:8000")

@@ -49,6 +49,12 @@ namespace Valtara.Dranera.ScanFinder.Core
                         .WithOrigins(cosmUrls)
                         .AllowCredentials()));
 
+            // Categories starting with "Microsoft" log only warnings and above.
+            services.AddLogging(logging => logging
+                .AddFilter("Microsoft", LogLevel.Warning)
+                .AddDebug()
+                .AddNLogWeb(new NLogAspNetCoreOptions { RemoveLoggerFactoryFilter = false }));
+
             services.AddDependencyInjection();
             // The module is registered here, before Configure gives it a logger.
             services.AddSignalR(options => options.Hubs.PipelineModules.Add(ErrorHandlingModule.Instance));
@@ -56,14 +62,7 @@ namespace Valtara.Dranera.ScanFinder.Core
         
         public void Configure(IApplicationBuilder app, IHostingEnvironment env, ILoggerFactory loggerFactory)
         {
-            // Categories starting with "Microsoft" log only warnings and above.
-            loggerFactory
-                .WithFilter(new FilterLoggerSettings {{"Microsoft", LogLevel.Warning}})
-                .AddDebug()
-                .AddNLog();
-
-            app.AddNLogWeb();
-            env.ConfigureNLog("NLog.config");
+            NLog.LogManager.Configuration = new NLog.Config.XmlLoggingConfiguration(System.IO.Path.Combine(env.ContentRootPath, "NLog.config"));
 
             ErrorHandlingModule.Instance.Initialize(loggerFactory);
 

@@ -106,9 +106,15 @@ namespace Valtara.Tests
 	{
 		public string[] Labels { get; set; } = { "DISC" };
 
+		/// <summary>
+		/// When set, the drives throw as soon as they are counted.
+		/// </summary>
+		public bool Uncountable { get; set; }
+
 		public LogicalDriveCollection GetLogicalDrives()
 		{
-			return new LogicalDriveCollection { Drives = this.Labels.Select(x => new LogicalDrive { Label = x, DiskType = DriveType.CDRom, Path = "/media/" + x }).ToArray() };
+			var drives = this.Labels.Select(x => this.Uncountable ? throw new IOException("The drives can't be counted") : new LogicalDrive { Label = x, DiskType = DriveType.CDRom, Path = "/media/" + x });
+			return new LogicalDriveCollection { Drives = this.Uncountable ? drives : drives.ToArray() };
 		}
 
 		public IEnumerable<string> GetAllFiles(string path, bool recursive) => Enumerable.Empty<string>();
