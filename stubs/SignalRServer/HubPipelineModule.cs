@@ -65,19 +65,14 @@ namespace Microsoft.AspNetCore.SignalR.Hubs
 	/// <summary>
 	/// Runs a pipeline module around each hub method invocation.
 	/// </summary>
-	internal class HubPipelineFilter : IHubFilter, IHubIncomingInvokerContext
+	internal class HubPipelineFilter : IHubFilter
 	{
 		private readonly HubPipelineModule module;
-		private HubInvocationContext invocation;
 
 		public HubPipelineFilter(HubPipelineModule module)
 		{
 			this.module = module;
 		}
-
-		public Hub Hub => this.invocation.Hub;
-
-		public MethodDescriptor MethodDescriptor => new MethodDescriptor { Name = this.invocation.HubMethodName };
 
 		public async ValueTask<object> InvokeMethodAsync(HubInvocationContext invocationContext, Func<HubInvocationContext, ValueTask<object>> next)
 		{
@@ -87,9 +82,25 @@ namespace Microsoft.AspNetCore.SignalR.Hubs
 			}
 			catch (Exception e)
 			{
-				this.module.RaiseIncomingError(new ExceptionContext(e), new HubPipelineFilter(this.module) { invocation = invocationContext });
+				this.module.RaiseIncomingError(new ExceptionContext(e), new HubIncomingInvokerContext(invocationContext));
 				throw;
 			}
 		}
+	}
+
+	/// <summary>
+	/// The hub and method of an ASP.NET Core SignalR invocation.
+	/// </summary>
+	internal class HubIncomingInvokerContext : IHubIncomingInvokerContext
+	{
+		public HubIncomingInvokerContext(HubInvocationContext invocation)
+		{
+			this.Hub = invocation.Hub;
+			this.MethodDescriptor = new MethodDescriptor { Name = invocation.HubMethodName };
+		}
+
+		public Hub Hub { get; }
+
+		public MethodDescriptor MethodDescriptor { get; }
 	}
 }
