@@ -17,6 +17,7 @@ using Microsoft.AspNetCore.Http;
 
 var app = WebApplication.Create(args);
 var blocks = new ConcurrentDictionary<string, byte[]>();
+string BlockKey(string orderId, string fileId, int number) => $"{orderId}/{fileId}/{number}";
 
 app.MapGet("/api/Connect/GetServiceUrl", (string myApplication, string myEnvironment, string application) =>
 {
@@ -50,13 +51,13 @@ app.MapPut("/orders/{orderId}/files/{fileId}/blocks/{number:int}", async (string
 {
     using var block = new MemoryStream();
     await request.Body.CopyToAsync(block);
-    blocks[$"{orderId}/{fileId}/{number}"] = block.ToArray();
+    blocks[BlockKey(orderId, fileId, number)] = block.ToArray();
     return Results.Ok();
 });
 
 app.MapPost("/orders/{orderId}/commit", (string orderId, CommitRequest commit) =>
 {
-    var missing = commit.Files.SelectMany(f => Enumerable.Range(1, f.BlockCount).Where(n => !blocks.ContainsKey($"{orderId}/{f.FileId}/{n}")).Select(n => $"{f.FileName} block {n}")).ToArray();
+    var missing = commit.Files.SelectMany(f => Enumerable.Range(1, f.BlockCount).Where(n => !blocks.ContainsKey(BlockKey(orderId, f.FileId, n))).Select(n => $"{f.FileName} block {n}")).ToArray();
     if (missing.Length > 0)
     {
         return Results.BadRequest($"Missing blocks: {string.Join(", ", missing)}");
@@ -66,7 +67,7 @@ app.MapPost("/orders/{orderId}/commit", (string orderId, CommitRequest commit) =
     Directory.CreateDirectory(folder);
     foreach (var file in commit.Files)
     {
-        var bytes = Enumerable.Range(1, file.BlockCount).SelectMany(n => blocks[$"{orderId}/{file.FileId}/{n}"]).ToArray();
+        var bytes = Enumerable.Range(1, file.BlockCount).SelectMany(n => blocks[BlockKey(orderId, file.FileId, n)]).ToArray();
         File.WriteAllBytes(Path.Combine(folder, Path.GetFileName(file.FileName)), bytes);
     }
 

@@ -64,7 +64,7 @@ namespace Dicom
 			var dataset = new DicomDataset();
 			while (this.position < end)
 			{
-				var tag = new DicomTag(this.ReadUInt16(this.position), this.ReadUInt16(this.position + 2));
+				var tag = this.PeekTag();
 				if (onlyGroup.HasValue && tag.Group != onlyGroup.Value)
 				{
 					break;
@@ -131,7 +131,7 @@ namespace Dicom
 			while (this.position < end)
 			{
 				var offset = this.position;
-				var tag = new DicomTag(this.ReadUInt16(this.position), this.ReadUInt16(this.position + 2));
+				var tag = this.PeekTag();
 				this.position += 4;
 				var length = this.ReadUInt32();
 				if (tag == SequenceDelimitation)
@@ -151,6 +151,11 @@ namespace Dicom
 			}
 
 			return items;
+		}
+
+		private DicomTag PeekTag()
+		{
+			return new DicomTag(this.ReadUInt16(this.position), this.ReadUInt16(this.position + 2));
 		}
 
 		private ushort ReadUInt16(int at)

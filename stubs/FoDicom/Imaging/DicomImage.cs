@@ -39,7 +39,8 @@ namespace Dicom.Imaging
 
 			var count = this.Width * this.Height;
 			var signed = this.dataset.Get(DicomTag.PixelRepresentation, 0) == 1;
-			var data = pixelData.AsSpan(frame * count * bits / 8, count * bits / 8);
+			var frameLength = count * bits / 8;
+			var data = pixelData.AsSpan(frame * frameLength, frameLength);
 			var values = new int[count];
 			for (var i = 0; i < count; i++)
 			{
