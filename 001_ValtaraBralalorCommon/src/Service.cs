@@ -190,6 +190,7 @@ namespace Valtara.Bralalor.Common
                 var status = response.StatusCode;
                 var reason = response.ReasonPhrase;
                 var content = response.Content == null ? string.Empty : await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                response.Dispose();
 
                 throw new ServiceCallFailedException(status, reason, content);
             }

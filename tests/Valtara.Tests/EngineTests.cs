@@ -26,6 +26,7 @@ namespace Valtara.Tests
 		public async Task ScanningAFolderGroupsTheScansBySeries()
 		{
 			var scanner = CreateFactory().CreateScanner("session");
+			await Assert.ThrowsAsync<DirectoryNotFoundException>(() => scanner.ScanAsync(Path.Combine(Loose, "missing")));
 			var progress = new List<int>();
 			var states = new List<ScannerState>();
 			scanner.ProgressChanged += (s, e) => progress.Add(e.Progress);
@@ -79,8 +80,10 @@ namespace Valtara.Tests
 		[Fact]
 		public async Task PreviewsAreMadeForEachKeptFrame()
 		{
+			var folder = Directory.CreateTempSubdirectory().FullName;
+			Array.ForEach(Directory.GetFiles(Loose), x => File.Copy(x, Path.Combine(folder, Path.GetFileName(x))));
 			var scanner = CreateFactory().CreateScanner("session");
-			await scanner.ScanAsync(Loose);
+			await scanner.ScanAsync(folder);
 			scanner.PreviewImageSize = new Size(8, 8);
 
 			await scanner.LoadImagesForSeriesAsync("1.2.3.2");
@@ -94,11 +97,28 @@ namespace Valtara.Tests
 			Assert.InRange(first.GetPixel(7, 0).R, 192, 255);
 			Assert.InRange(second.GetPixel(0, 0).R, 192, 255);
 
-			await scanner.ScanAsync(Loose);
+			await scanner.ScanAsync(folder);
 			scanner.TargetImageCount = 1;
 			await scanner.LoadImagesForSeriesAsync("1.2.3.2");
 			Assert.Equal(3, scanner.ImageSkip);
 			Assert.Equal(3, Assert.Single(scanner.Dicoms.Images["1.2.3.2"]).Item1);
+			scanner.TargetImageCount = -1;
+			await scanner.LoadImagesForSeriesAsync("1.2.3.2");
+			Assert.Equal(3, scanner.Dicoms.Images["1.2.3.2"].Count());
+
+			File.Delete(Path.Combine(folder, "a1.dcm"));
+			await scanner.LoadImagesForSeriesAsync("1.2.3.1");
+			Assert.Equal(2, Assert.Single(scanner.Dicoms.Images["1.2.3.1"]).Item1);
+
+			var race = new DicomFile { SeriesId = "race" };
+			var replacing = Task.Run(() => Enumerable.Range(0, 200000).ToList().ForEach(x => scanner.Dicoms.Add(first, race, x % 100)));
+			while (!replacing.IsCompleted)
+			{
+				scanner.Dicoms.GetImage(race, 99);
+			}
+
+			await replacing;
+			Directory.Delete(folder, true);
 		}
 
 		[Fact]
@@ -143,6 +163,14 @@ namespace Valtara.Tests
 			sessions.RemoveSession("a");
 			Assert.False(sessions.ContainsSession("a"));
 			Assert.Null(sessions.LookupSession(first.Scanner).Key);
+
+			var creating = Task.Run(() => Enumerable.Range(0, 20000).ToList().ForEach(x => sessions.GetOrCreateSession("new" + x, handler)));
+			while (!creating.IsCompleted)
+			{
+				sessions.LookupSession(first.Scanner);
+			}
+
+			await creating;
 		}
 
 		[Fact]

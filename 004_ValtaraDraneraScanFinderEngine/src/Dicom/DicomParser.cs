@@ -116,9 +116,9 @@ namespace Valtara.Dranera.ScanFinder.Engine.Dicom
         /// </summary>
         public async Task<Image> TryCreateImageAsync(DicomFile dicomFile, int frameNumber, Size imageSize)
         {
-            var dicom = await global::Dicom.DicomFile.OpenAsync(dicomFile.Path);
             try
             {
+                var dicom = await global::Dicom.DicomFile.OpenAsync(dicomFile.Path);
                 var image = new DicomImage(dicom.Dataset, 0);
                 // Rendering and the bitmap copy run one at a time across every instance.
                 lock (ImageGenerationLock)

@@ -132,24 +132,25 @@ namespace Valtara.Dranera.ScanFinder.Engine.Dicom
             else
             {
                 var tasks = new List<Task>();
-                var files = this.fileSystem.GetAllFiles(rootPath, true).ToArray();
-                this.logger.LogInformation("Found {0} files.", files.Length);
-
-                // With no files, WhenAll completes at once, no progress is reported and the result
-                // is still marked complete.
-                if (files.Length > 0)
-                {
-                    var progressStatus = new ProgressStatus(files.Length);
-
-                    foreach (var file in files)
-                    {
-                        // Every file is parsed at once with no limit on concurrency.
-                        tasks.Add(this.ParseSingleDicom(file, progressStatus, cancellationToken));
-                    }
-                }
 
                 try
                 {
+                    var files = this.fileSystem.GetAllFiles(rootPath, true).ToArray();
+                    this.logger.LogInformation("Found {0} files.", files.Length);
+
+                    // With no files, WhenAll completes at once, no progress is reported and the result
+                    // is still marked complete.
+                    if (files.Length > 0)
+                    {
+                        var progressStatus = new ProgressStatus(files.Length);
+
+                        foreach (var file in files)
+                        {
+                            // Every file is parsed at once with no limit on concurrency.
+                            tasks.Add(this.ParseSingleDicom(file, progressStatus, cancellationToken));
+                        }
+                    }
+
                     await Task.WhenAll(tasks);
                     this.Dicoms.IsComplete = true;
                 }
@@ -203,9 +204,8 @@ namespace Valtara.Dranera.ScanFinder.Engine.Dicom
 
             this.ImageSkip = skip;
 
-            // The capacity is only a hint, but a negative TargetImageCount makes this constructor
-            // throw.
-            var tasks = new List<Task>(2 * this.TargetImageCount);
+            // The capacity is only a hint; a negative TargetImageCount gives none.
+            var tasks = new List<Task>(Math.Max(0, 2 * this.TargetImageCount));
 
             foreach (var file in files)
             {

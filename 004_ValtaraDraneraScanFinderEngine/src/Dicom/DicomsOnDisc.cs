@@ -36,14 +36,17 @@ namespace Valtara.Dranera.ScanFinder.Engine.Dicom
 
         public Image GetImage(DicomFile dicomFile, int frameNumber)
         {
-            if (Images.ContainsKey(dicomFile.SeriesId))
+            lock (images)
             {
-                // Same key as Add(Image, ...): a file with Index 10 and frame 2 looks up slot 12.
-                // Returns null when the series or slot has no image.
-                var result = Images[dicomFile.SeriesId].FirstOrDefault(x => x.Item1 == dicomFile.Index + frameNumber);
-                if (result != null)
+                if (Images.ContainsKey(dicomFile.SeriesId))
                 {
-                    return result.Item2;
+                    // Same key as Add(Image, ...): a file with Index 10 and frame 2 looks up slot 12.
+                    // Returns null when the series or slot has no image.
+                    var result = Images[dicomFile.SeriesId].FirstOrDefault(x => x.Item1 == dicomFile.Index + frameNumber);
+                    if (result != null)
+                    {
+                        return result.Item2;
+                    }
                 }
             }
             return null;

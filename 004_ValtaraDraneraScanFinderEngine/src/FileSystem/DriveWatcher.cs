@@ -79,6 +79,7 @@ namespace Valtara.Dranera.ScanFinder.Engine.FileSystem
             {
                 timer.Dispose();
                 timer = null;
+                autoEvent.Dispose();
             }
 
             disposed = true;

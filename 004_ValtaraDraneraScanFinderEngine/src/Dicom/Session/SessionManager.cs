@@ -34,7 +34,16 @@ namespace Valtara.Dranera.ScanFinder.Engine.Dicom.Session
 			this.sessions = new Dictionary<string, SessionData>();
         }
 
-        public SessionData this[string sessionId] => this.sessions[sessionId];
+        public SessionData this[string sessionId]
+        {
+            get
+            {
+                lock (this.sessions)
+                {
+                    return this.sessions[sessionId];
+                }
+            }
+        }
 
         public SessionData GetOrCreateSession(string sessionId, OnScannerStateChangedHandler handler)
         {
@@ -45,8 +54,7 @@ namespace Valtara.Dranera.ScanFinder.Engine.Dicom.Session
 
             // here we need to lock this sessions collections
             this.logger.LogTrace("Searching for session {0}", sessionId);
-            // Only GetOrCreateSession takes this lock; the indexer, ContainsSession, LookupSession
-            // and RemoveSession read or change the dictionary without it.
+            // The indexer, ContainsSession, LookupSession and RemoveSession take the same lock.
             lock(this.sessions)
             {
                 if(this.sessions.ContainsKey(sessionId))
@@ -87,16 +95,34 @@ namespace Valtara.Dranera.ScanFinder.Engine.Dicom.Session
             }
         }
 
-        public bool ContainsSession(string sessionId) => this.sessions.ContainsKey(sessionId);
+        public bool ContainsSession(string sessionId)
+        {
+            lock (this.sessions)
+            {
+                return this.sessions.ContainsKey(sessionId);
+            }
+        }
 
         /// <summary>
         /// Returns a default pair with a null key when no session owns the scanner.
         /// </summary>
-        public KeyValuePair<string, SessionData> LookupSession(IDicomScanner scanner) => this.sessions.FirstOrDefault(x => x.Value.Scanner == scanner);
+        public KeyValuePair<string, SessionData> LookupSession(IDicomScanner scanner)
+        {
+            lock (this.sessions)
+            {
+                return this.sessions.FirstOrDefault(x => x.Value.Scanner == scanner);
+            }
+        }
 
         /// <summary>
         /// Does nothing when the id is unknown.
         /// </summary>
-        public void RemoveSession(string sessionId) => this.sessions.Remove(sessionId);
+        public void RemoveSession(string sessionId)
+        {
+            lock (this.sessions)
+            {
+                this.sessions.Remove(sessionId);
+            }
+        }
     }
 }
