@@ -41,9 +41,9 @@ namespace Valtara.Bralalor.Common
 			var tokenValue = response.AccessToken;
 			// The buffer makes the token count as expired early; with a lifetime of 3600 seconds
 			// it is used for 50 minutes.
-			var tokenExpirationDateUtc = DateTime.Now.AddSeconds(response.ExpiresIn).AddMinutes(-ExpirationSafetyBufferMinutes);
+			var tokenExpirationDate = DateTime.Now.AddSeconds(response.ExpiresIn).AddMinutes(-ExpirationSafetyBufferMinutes);
 
-			return new Token(tokenValue, tokenExpirationDateUtc);
+			return new Token(tokenValue, tokenExpirationDate);
 		}
 	}
 }

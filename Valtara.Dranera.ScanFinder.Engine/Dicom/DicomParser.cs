@@ -161,57 +161,57 @@ namespace Valtara.Dranera.ScanFinder.Engine.Dicom
                 throw new ArgumentNullException(nameof(path));
             }
 
-            var file = await DicomDirectory.OpenAsync(path);
+            var dicomDir = await DicomDirectory.OpenAsync(path);
             var directory = Path.GetDirectoryName(path) ?? string.Empty;
 
             var result = new List<DicomFile>();
 
             // The sentinel date is set again for each patient so that a birth date from one
             // patient never carries over to the next.
-            foreach (var p in file.RootDirectoryRecordCollection)
+            foreach (var patient in dicomDir.RootDirectoryRecordCollection)
             {
                 var unknownDate = new DateTime(3000, 1, 1);
 
-                var patientName = p.Get(DicomTag.PatientName, (DicomPersonName) null);
-                var beginDate = p.Get(DicomTag.PatientBirthDate, unknownDate);
+                var patientName = patient.Get(DicomTag.PatientName, (DicomPersonName) null);
+                var patientBirthDate = patient.Get(DicomTag.PatientBirthDate, unknownDate);
 
-                foreach (var q in p.LowerLevelDirectoryRecordCollection)
+                foreach (var study in patient.LowerLevelDirectoryRecordCollection)
                 {
-                    var creationDate = q.Get(DicomTag.StudyDate, unknownDate);
-                    foreach (var r in q.LowerLevelDirectoryRecordCollection)
+                    var creationDate = study.Get(DicomTag.StudyDate, unknownDate);
+                    foreach (var series in study.LowerLevelDirectoryRecordCollection)
                     {
-                        var seriesId = r.Get(DicomTag.SeriesInstanceUID, "(not found)");
-                        var tryGetSeriesDate = true;
-                        foreach (var i in r.LowerLevelDirectoryRecordCollection)
+                        var seriesId = series.Get(DicomTag.SeriesInstanceUID, "(not found)");
+                        var tryGetBirthDate = true;
+                        foreach (var image in series.LowerLevelDirectoryRecordCollection)
                         {
                             // The referenced file ID is a list of path parts; Aggregate joins them
                             // onto the directory, so ["A","B"] under "D:\x" gives "D:\x\A\B".
-                            var paths = i.Get(DicomTag.ReferencedFileID, new string[0]);
-                            var number = i.Get(DicomTag.InstanceNumber, 0);
-                            var file2 = paths.Aggregate(directory, Path.Combine);
+                            var paths = image.Get(DicomTag.ReferencedFileID, new string[0]);
+                            var number = image.Get(DicomTag.InstanceNumber, 0);
+                            var imagePath = paths.Aggregate(directory, Path.Combine);
                             // When the index has no birth date, only the first image of each
                             // series is opened to read it. Once found, the value is reused for
                             // later images and series of the same patient.
-                            if (beginDate.Year == 3000 && tryGetSeriesDate)
+                            if (patientBirthDate.Year == 3000 && tryGetBirthDate)
                             {
                                 try
                                 {
-                                    var file1 = await global::Dicom.DicomFile.OpenAsync(file2);
-                                    beginDate = file1.Dataset.Get(DicomTag.PatientBirthDate, unknownDate);
+                                    var imageFile = await global::Dicom.DicomFile.OpenAsync(imagePath);
+                                    patientBirthDate = imageFile.Dataset.Get(DicomTag.PatientBirthDate, unknownDate);
                                 }
                                 catch (DicomException)
                                 {
                                 }
                             }
 
-                            tryGetSeriesDate = false;
+                            tryGetBirthDate = false;
 
                             result.Add(new DicomFile
                             {
-                                Path = file2,
+                                Path = imagePath,
                                 Index = number,
                                 SeriesId = seriesId,
-                                PatientBirthDate = beginDate.Year == 3000 ? string.Empty : beginDate.ToString("yyyy-MM-dd"),
+                                PatientBirthDate = patientBirthDate.Year == 3000 ? string.Empty : patientBirthDate.ToString("yyyy-MM-dd"),
                                 CreationDate = creationDate.Year == 3000 ? string.Empty : creationDate.ToString("yyyy-MM-dd"),
                                 IsOutDated = (creationDate.Year != 3000 && (DateTime.Now - creationDate).TotalDays > 365),
                                 PatientName = FormatPatientName(patientName),
