@@ -38,12 +38,11 @@ namespace Valtara.Bralalor.Common
 				throw new AuthenticationFailedException(response.Error);
 			}
 
-			var tokenValue = response.AccessToken;
 			// The buffer makes the token count as expired early; with a lifetime of 3600 seconds
 			// it is used for 50 minutes.
 			var tokenExpirationDate = DateTime.Now.AddSeconds(response.ExpiresIn).AddMinutes(-ExpirationSafetyBufferMinutes);
 
-			return new Token(tokenValue, tokenExpirationDate);
+			return new Token(response.AccessToken, tokenExpirationDate);
 		}
 	}
 }

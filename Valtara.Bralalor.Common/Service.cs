@@ -104,8 +104,7 @@ namespace Valtara.Bralalor.Common
 			using (var result = await client.GetAsync(path).ConfigureAwait(false))
 			{
                 await EnsureSuccessStatusCodeAsync(result).ConfigureAwait(false);
-		        var resultContent = await result.Content.ReadAsStringAsync().ConfigureAwait(false);
-		        return resultContent;
+		        return await result.Content.ReadAsStringAsync().ConfigureAwait(false);
 			}
 		}
 

@@ -23,10 +23,9 @@ namespace Valtara.Dranera.ScanFinder.Core.Controllers
         {
             // The hub context lets code outside a hub call methods on connected clients.
             var context = connectionManager.GetHubContext<FileSystemHub>();
-            var clients = context.Clients;
             // Invoked dynamically by name, so clients must handle "drivesModified"; it carries no
             // drive data.
-            clients.All.drivesModified();
+            context.Clients.All.drivesModified();
         }
     }
 }

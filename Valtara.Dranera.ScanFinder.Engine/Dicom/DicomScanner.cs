@@ -198,8 +198,8 @@ namespace Valtara.Dranera.ScanFinder.Engine.Dicom
             if (this.TargetImageCount > 0 && imageCount > this.TargetImageCount)
             {
                 // Stride for thinning frames, e.g. 250 frames with a target of 100 gives
-                // floor(2.5) = 2, so roughly every second frame, about 125 previews.
-                skip = (int)Math.Floor(imageCount / (double)this.TargetImageCount);
+                // 250 / 100 = 2, so roughly every second frame, about 125 previews.
+                skip = imageCount / this.TargetImageCount;
             }
 
             this.ImageSkip = skip;
@@ -268,7 +268,8 @@ namespace Valtara.Dranera.ScanFinder.Engine.Dicom
             // report together and in order.
             lock (status)
             {
-                status.Done++; var handler = this.ProgressChanged; handler?.Invoke(this, new ProgressChangedEventArgs(status.PercentDone));
+                status.Done++;
+                this.ProgressChanged?.Invoke(this, new ProgressChangedEventArgs(status.PercentDone));
             }
         }
     }

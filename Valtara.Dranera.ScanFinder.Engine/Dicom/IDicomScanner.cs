@@ -48,7 +48,7 @@ namespace Valtara.Dranera.ScanFinder.Engine.Dicom
         Task ScanAsync(string rootPath);
 
         /// <summary>
-        /// The overloads without a token presumably run without cancellation.
+        /// The overloads without a token run without cancellation.
         /// </summary>
         Task ScanAsync(string rootPath, CancellationToken cancellationToken);
 

@@ -1,4 +1,3 @@
-using Valtara.Dranera.ScanFinder.Engine.FileSystem;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Linq;
